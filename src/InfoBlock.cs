@@ -39,7 +39,7 @@ internal static class InfoBlock
 
 	/// <summary>Every row INFO shows for one mod, headed by the INFO header when there
 	/// is anything to show.</summary>
-	internal static IEnumerable<SettingRow> Rows(ModPage mod, bool ownFull)
+	internal static IEnumerable<SettingRow> Rows(ModPage mod, bool ownFull = false)
 	{
 		if (!mod.ShowsInfo)
 			return Array.Empty<SettingRow>();

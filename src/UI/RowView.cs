@@ -441,7 +441,7 @@ internal sealed class ButtonView : RowView
     private readonly string _buttonText;
     private readonly Action _onClick;
 
-    internal ButtonView(string label, string buttonText, Action onClick, string tooltip) : base(label, tooltip)
+    internal ButtonView(string label, string buttonText, Action onClick, string tooltip = null) : base(label, tooltip)
     {
         _buttonText = buttonText;
         _onClick = onClick;
