@@ -141,9 +141,11 @@ internal static class Program
             {
                 var control = string.Join(" ", row.m_inputAlign.GetComponentsInChildren<TextMeshPro>()
                     .Select(Text).Where(text => text.Length > 0));
+                // A text field shows a caret while it is being edited.
                 var field = row.m_inputAlign.GetComponentInChildren<CM_SettingsInputField>();
-                var editing = field != null && field.m_readingActive ? "_" : string.Empty;
-                Console.WriteLine($"  {Text(row.m_title)}" + (control.Length > 0 ? $"  [{control}{editing}]" : string.Empty));
+                control += field != null && field.m_readingActive ? "_" : string.Empty;
+                var hasControl = control.Length > 0 || row.m_inputAlign.childCount > 0;
+                Console.WriteLine($"  {Text(row.m_title)}" + (hasControl ? $"  [{control}]" : string.Empty));
             }
         }
 

@@ -50,9 +50,10 @@ internal static class SliderShowHook
         {
             return;
         }
-        // Read rounded, as the .cfg holds it; written through the setting, so TheArchive and the .cfg both see it.
+        // Read and written rounded, as the .cfg holds it; written through the setting, so TheArchive and the .cfg
+        // both see it.
         SliderControl control = new(slider, row, () => row.Round(Convert.ToSingle(setting.GetValue())),
-            value => setting.SetValue(value), () => true);
+            value => setting.SetValue(row.Round(value)), () => true);
         Controls[item.Pointer] = control;
         control.Reset();
     }

@@ -255,7 +255,7 @@ internal abstract class RowView
         var button = spawned.AddComponent<CM_Item>();
         SizeCollider(spawned);
 
-        var text = spawned.GetComponentInChildren<TextMeshPro>();
+        var text = spawned.GetComponentInChildren<TextMeshPro>(true);
         if (text != null)
         {
             text.alignment = TextAlignmentOptions.MidlineLeft;
