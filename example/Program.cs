@@ -36,12 +36,7 @@ internal static class Program
         // BepInEx's part: the plugins, TheArchive only when it is said to be installed.
         var assemblies = new List<Assembly> { typeof(ModOptions.ModOptionsApi).Assembly, typeof(Program).Assembly };
         if (args.Contains("--thearchive"))
-        {
-            if (Stubs.GetTypes().Any(type => type.GetCustomAttribute<BepInPlugin>() != null))
-                assemblies.Add(Stubs);
-            else
-                Console.WriteLine("No TheArchive stand-in found; starting without it.");
-        }
+            assemblies.Add(Stubs);
 
         IL2CPPChainloader.Instance.Load(assemblies);
         IL2CPPChainloader.Instance.Finish();

@@ -125,18 +125,35 @@ public class ArchiveTests
     [Fact]
     public void NothingAdded_FallsBackToTheTab_WithTheFailureNote()
     {
-        Boot.Reset();
-        Paths.SetRoot(Path.Combine(Path.GetTempPath(), "modoptions-tests", Guid.NewGuid().ToString("N")));
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, "Cyladex.ModOptions.cfg"), ArchiveOn);
         // A file where TheArchive writes its localization folder: every module fails to register.
-        File.WriteAllText(Path.Combine(Paths.CachePath, "ModOptions"), string.Empty);
-        IL2CPPChainloader.Instance.Load([typeof(ModOptionsApi).Assembly, typeof(ArchiveMod).Assembly]);
-
-        var log = Boot.Log(IL2CPPChainloader.Instance.Finish);
+        var log = Boot.Log(() => LoadThen(() => File.WriteAllText(Path.Combine(Paths.CachePath, "ModOptions"), string.Empty)));
 
         Assert.Contains("No mod could be added to TheArchive's menu", log);
         Assert.True(Plugin.ArchiveFailed);
         Assert.Contains("TheArchive integration failed", Row(OpenTab("Mod Options"), null).m_title.text);
+    }
+
+    [Fact]
+    public void ALongLabel_OfAGeneratedFeature_GrowsItsRow()
+    {
+        var text = string.Join(" ", Enumerable.Repeat("A label too long for one line of the menu.", 4));
+        LoadThen(() => ModOptionsApi.Register("Test.Long", "Long").AddLabel(text));
+
+        var row = Row(OpenTab("Mod Settings"), text);
+
+        Assert.True(row.transform.TryCast<RectTransform>().sizeDelta.y > 40f);
+        Assert.True(row.m_title.enableWordWrapping);
+    }
+
+    /// <summary>ModOptions and TheArchive loaded with the integration on; <paramref name="before"/> runs before Finished.</summary>
+    private static void LoadThen(Action before)
+    {
+        Boot.Reset();
+        Paths.SetRoot(Path.Combine(Path.GetTempPath(), "modoptions-tests", Guid.NewGuid().ToString("N")));
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "Cyladex.ModOptions.cfg"), ArchiveOn);
+        IL2CPPChainloader.Instance.Load([typeof(ModOptionsApi).Assembly, typeof(ArchiveMod).Assembly]);
+        before();
+        IL2CPPChainloader.Instance.Finish();
     }
 
     private static void StartWithExample() =>
