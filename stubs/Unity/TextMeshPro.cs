@@ -8,9 +8,6 @@ namespace TMPro;
 public enum FontStyles
 {
     Normal = 0,
-    Bold = 1,
-    Italic = 2,
-    Underline = 4,
     LowerCase = 8,
     UpperCase = 16,
     SmallCaps = 32,
@@ -19,28 +16,14 @@ public enum FontStyles
 public enum TextAlignmentOptions
 {
     TopLeft,
-    Top,
-    TopRight,
-    Left,
-    Center,
-    Right,
     BottomLeft,
-    Bottom,
-    BottomRight,
     MidlineLeft,
-    Midline,
-    MidlineRight,
 }
 
 public enum TextOverflowModes
 {
     Overflow,
     Ellipsis,
-    Masking,
-    Truncate,
-    ScrollRect,
-    Page,
-    Linked,
 }
 
 public class TMP_FontAsset : UnityEngine.Object
