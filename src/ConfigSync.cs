@@ -275,7 +275,7 @@ internal static class ConfigSync
 
 		internal string Path { get; }
 
-		internal bool SavePending => _saveDueAt != 0;
+		internal bool SavePending => _saveDueAt != 0 || _valuesDirty;
 
 		internal void Tick(long now)
 		{
@@ -307,6 +307,7 @@ internal static class ConfigSync
 			// Cleared first, so a failing save is not retried every tick, only after the next
 			// change.
 			_saveDueAt = 0;
+			_valuesDirty = false;
 			try
 			{
 				_file.Save();

@@ -22,6 +22,12 @@ internal sealed class PageView
     /// </summary>
     private readonly PopupController _popupController;
 
+    /// <summary>
+    /// The entries of the last popup opened. Every page shares the host's popup window, so the next opening
+    /// destroys them, whichever page made them.
+    /// </summary>
+    private static readonly List<GameObject> _popupEntries = [];
+
     /// <summary>The rows are built the first time the page opens, not at startup.</summary>
     private bool _isBuilt;
 
@@ -246,6 +252,12 @@ internal sealed class PageView
             return;
         }
 
+        foreach (var old in _popupEntries)
+        {
+            UnityEngine.Object.Destroy(old);
+        }
+        _popupEntries.Clear();
+
         var contents = new Il2CppSystem.Collections.Generic.List<iScrollWindowContent>();
 
         foreach (var entry in entries)
@@ -265,6 +277,7 @@ internal sealed class PageView
                 UnityEngine.Object.Destroy(obj);
                 continue;
             }
+            _popupEntries.Add(obj);
 
             // RectTransformComp.Setup gives the game's button behaviour and replaces the unformatted placeholder.
             item.Setup();

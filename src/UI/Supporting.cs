@@ -258,9 +258,10 @@ internal sealed class LabelFit
         try
         {
             var (height, _) = Measure(text, _smallestFontSize);
-            // Only text taller than the title box grows the row. For height 70, row 60 and padding
-            // 8: ceil(70 + 16 - 60) = 26. Rounding up keeps repeat measurements comparable.
-            var extra = height > _titleHeight ? Mathf.Ceil(height + 2f * VerticalPadding - _rowHeight) : 0f;
+            // Only text taller than the title box grows the row, and never shrinks it. For height 70,
+            // row 60 and padding 8: ceil(70 + 16 - 60) = 26. Rounding up keeps repeat measurements
+            // comparable.
+            var extra = height > _titleHeight ? Mathf.Max(0f, Mathf.Ceil(height + 2f * VerticalPadding - _rowHeight)) : 0f;
             var rect = _title.rectTransform;
 
             // The same result as last time means nothing to redo, which avoids relayout every

@@ -36,9 +36,9 @@ internal sealed class TextView : RowView
         IgnoreRowClicks(item);
 
         // The game's field fields below are set before the receiver so the reader opens under this
-        // page with these limits: letters only, at most 260 characters.
+        // page with these limits: any characters, at most 260 of them.
         _field.m_root = Page.Host.transform;
-        _field.m_fieldFormat = eInputFieldFormat.Alpha;
+        _field.m_fieldFormat = eInputFieldFormat.Any;
         _field.m_maxLen = 260;
         _field.ParentCMItem = item.Cast<iCellMenuCursorItem>();
         _receiver = new StringInputReceiver(

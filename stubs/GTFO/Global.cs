@@ -83,7 +83,6 @@ public enum eInputFieldFormat
 {
     Any,
     Alpha,
-    Numeric,
 }
 
 public enum eSettingsSubMenuId

@@ -61,6 +61,9 @@ public class CM_SettingsInputField : CM_Item
     {
         if (!m_readingActive)
             return;
+        // Alpha takes letters only; the other keys are ignored.
+        if (m_fieldFormat == eInputFieldFormat.Alpha)
+            text = string.Concat(text.Where(char.IsLetter));
         m_currentValue = (m_currentValue ?? string.Empty) + text;
         if (m_currentValue.Length > m_maxLen)
             m_currentValue = m_currentValue[..m_maxLen];

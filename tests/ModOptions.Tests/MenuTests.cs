@@ -76,6 +76,10 @@ public class MenuTests
         Assert.Equal(ExampleMod.Difficulty.Hard, Entry("General", "Difficulty").BoxedValue);
         Assert.False(_page.m_popupWindow.gameObject.activeSelf);
         Assert.Equal("Hard", Plain(Control(Row("Difficulty"))));
+        // Opened again, the list holds this opening's entries only.
+        _page.Press(Button(Row("Difficulty")));
+        Assert.Equal(3, _page.m_popupWindow.GetComponentsInChildren<CM_Item>(true).Length);
+        _page.Press(Popup()[2]);
 
         Row("Volume").GetComponentInChildren<CM_SettingScrollReceiver>().Drag(0.25f);
         Assert.Equal(0.25f, Entry("Audio", "Volume").BoxedValue);
@@ -83,9 +87,9 @@ public class MenuTests
         Assert.Equal("25%", Control(Row("Volume")));
 
         _page.Press(Button(Row("Call sign")));
-        Field("Call sign").Type("Alpha");
+        Field("Call sign").Type("Alpha 2");
         Field("Call sign").Enter();
-        Assert.Equal("Alpha", Entry("General", "CallSign").BoxedValue);
+        Assert.Equal("Alpha 2", Entry("General", "CallSign").BoxedValue);
 
         _page.Press(Button("Reset"));
         Assert.Equal(0.8f, Entry("Audio", "Volume").BoxedValue);
@@ -93,7 +97,7 @@ public class MenuTests
         var cfg = Path.Combine(_root, "config", ExampleMod.GUID + ".cfg");
         Assert.True(Boot.RunUntil(() => File.ReadAllText(cfg).Contains("Enabled = false")
                                         && File.ReadAllText(cfg).Contains("Difficulty = Hard")
-                                        && File.ReadAllText(cfg).Contains("CallSign = Alpha")));
+                                        && File.ReadAllText(cfg).Contains("CallSign = Alpha 2")));
     }
 
     [Fact]
@@ -125,6 +129,25 @@ public class MenuTests
         Assert.Contains("Settings row 'Call sign' failed", log);
         Assert.DoesNotContain(Rows(), row => row.m_title.text == "Call sign");
         Assert.Contains("On", Control(Row("Enabled")));
+    }
+
+    [Fact]
+    public void ANote_ThatFitsItsRow_KeepsTheRowHeight()
+    {
+        // A title box shorter than the row minus its padding, and a line a little taller than the box.
+        var build = _page.m_settingsItemPrefab.Builder;
+        _page.m_settingsItemPrefab.Builder = () =>
+        {
+            var item = build();
+            var title = item.GetComponent<CM_SettingsItem>().m_title;
+            title.fontSize = 20f;
+            title.rectTransform.sizeDelta = new Vector2(500f, 10f);
+            return item;
+        };
+
+        OpenExample();
+
+        Assert.Equal(40f, Row("Thanks for trying the example.").transform.TryCast<RectTransform>().sizeDelta.y);
     }
 
     [Fact]
