@@ -18,8 +18,8 @@ internal static class InfoBlock
 	internal static IEnumerable<string> Lines()
 	{
 		// ModOptions does not count itself.
-		var mods = ModOptionsApi.Mods.Count(mod => mod.Guid != "Cyladex.ModOptions");
-		yield return "ModOptions " + Visuals.Paint("v1.0.0", Visuals.Header) + " by Cyladex";
+		var mods = ModOptionsApi.Mods.Count(mod => mod.Guid != ModOptionsApi.Guid);
+		yield return "ModOptions " + Visuals.Paint($"v{Plugin.VERSION}", Visuals.Header) + " by Cyladex";
 		// 1 gives "1 mod", 0 or 2 give "mods".
 		yield return $"{mods} mod{(mods == 1 ? "" : "s")} registered";
 		yield return "<color=red>[!]</color> - takes effect after restart";
@@ -46,7 +46,7 @@ internal static class InfoBlock
 		// The full lines only for ModOptions' own page when ownFull is set; any other mod gets its
 		// one line.
 		var lines = mod.Info.ShowsVersionLine
-			? ownFull && mod.Guid == "Cyladex.ModOptions" ? Lines() : Lines(mod)
+			? ownFull && mod.Guid == ModOptionsApi.Guid ? Lines() : Lines(mod)
 			: Array.Empty<string>();
 		var rows = lines
 			.Select(line => (SettingRow)new LabelRow(mod, line, null))

@@ -23,12 +23,10 @@ namespace ModOptions.Integration;
 internal static class ArchiveBridge
 {
     /// <summary>
-    /// Family (4), FamANDAssem (2) and Public (6) share the access bits and OR to 6, which is
-    /// Public.
+    /// The public get_/set_ accessors of the generated properties.
     /// </summary>
     private static readonly MethodAttributes PropertyMethod =
-        MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.Public |
-        MethodAttributes.HideBySig | MethodAttributes.SpecialName;
+        MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName;
 
     /// <summary>
     /// Interface implementations must be public, virtual and in a new slot. Final stops them being
@@ -495,7 +493,7 @@ internal static class ArchiveBridge
     /// Used by both text fields and file-picker paths.
     /// </summary>
     private static CustomAttributeBuilder MaxLength() =>
-        new(typeof(FSMaxLength).GetConstructor(new[] { typeof(int) })!, new object[] { 260 });
+        new(typeof(FSMaxLength).GetConstructor(new[] { typeof(int) })!, new object[] { TextRow.MaximumLength });
 
     private static CustomAttributeBuilder Attribute<T>() where T : Attribute =>
         new(typeof(T).GetConstructor(Type.EmptyTypes)!, Array.Empty<object>());

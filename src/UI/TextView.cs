@@ -39,7 +39,7 @@ internal sealed class TextView : RowView
         // page with these limits: any characters, at most 260 of them.
         _field.m_root = Page.Host.transform;
         _field.m_fieldFormat = eInputFieldFormat.Any;
-        _field.m_maxLen = 260;
+        _field.m_maxLen = TextRow.MaximumLength;
         _field.ParentCMItem = item.Cast<iCellMenuCursorItem>();
         _receiver = new StringInputReceiver(
             () => _entry.Value,

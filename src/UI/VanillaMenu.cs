@@ -141,7 +141,7 @@ namespace ModOptions.UI
         /// <summary>Ends the list with an info section.</summary>
         private static void AddInfo(PageView list)
         {
-            list.Add(new HeaderView("INFO"));
+            list.Add(new HeaderView(InfoBlock.Title));
             foreach (string line in InfoBlock.Lines())
             {
                 list.Add(new NoteView(line));
