@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx;
 using HarmonyLib;
-using ILCode = HarmonyLib.CodeInstruction;
 
 namespace ModOptions.Integration;
 
@@ -49,10 +48,10 @@ internal static class DynamicAssemblyFix
             ? Path.Combine(Paths.CachePath, "ModOptions", $"{assembly.GetName().Name}.dll")
             : assembly.Location;
 
-    private static IEnumerable<ILCode> Transpiler(IEnumerable<ILCode> instructions)
+    private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         MethodInfo replacement = AccessTools.Method(typeof(DynamicAssemblyFix), nameof(LocationOf));
-        foreach (ILCode instruction in instructions)
+        foreach (CodeInstruction instruction in instructions)
         {
             // Both call forms of the Location getter are replaced. The static replacement takes
             // the assembly from the stack as its argument, so the stack shape stays the same.
