@@ -58,11 +58,11 @@ internal sealed class Plugin : BasePlugin
         // start.
         MenuEnabled = menuEnabled.Value;
 
-        var enabledDesc =
+        var integrationDesc =
             "Show mod settings in TheArchive's menu instead of this tab: each mod gets its own entry under " +
             "Mod Settings > Add-ons. Needs the TheArchive_Core mod.";
-        var enabled = Config.Bind("Integration", "TheArchive", false, enabledDesc + " Takes effect after restart.");
-        ArchiveIntegration = enabled;
+        var integration = Config.Bind("Integration", "TheArchive", false, integrationDesc + " Takes effect after restart.");
+        ArchiveIntegration = integration;
 
         const string uppercaseDesc =
             "Show setting names in capital letters only, like the game's own settings.\n" +
@@ -74,8 +74,8 @@ internal sealed class Plugin : BasePlugin
         ArchiveInstalled = IL2CPPChainloader.Instance.Plugins.ContainsKey(ArchiveGuid);
         // All three must hold. When TheArchive is installed but the toggle is off, or the menu is
         // off, the vanilla tab path is used.
-        ArchiveMode = MenuEnabled && enabled.Value && ArchiveInstalled;
-        if (MenuEnabled && enabled.Value && !ArchiveInstalled)
+        ArchiveMode = MenuEnabled && integration.Value && ArchiveInstalled;
+        if (MenuEnabled && integration.Value && !ArchiveInstalled)
         {
             Log.LogError("TheArchive integration is on, but TheArchive_Core is not installed. Falling back to the " +
                          "Mod Options tab in the game's settings menu.");
@@ -120,10 +120,10 @@ internal sealed class Plugin : BasePlugin
         if (!ArchiveInstalled)
         {
             archiveLabel += " " + UI.Visuals.Paint("(not installed)", UI.Visuals.Warning);
-            enabledDesc += "\nTheArchive_Core is not installed, so this setting does nothing.";
+            integrationDesc += "\nTheArchive_Core is not installed, so this setting does nothing.";
         }
 
-        options.AddToggle(enabled, archiveLabel, enabledDesc);
+        options.AddToggle(integration, archiveLabel, integrationDesc);
         options.AddToggle(uppercase,
                           "Uppercase letters",
                           null)

@@ -187,30 +187,30 @@ internal static class ArchiveBridge
             // The counter advances before the switch, so a row that hits default still uses up a
             // number. A file picker uses two.
             var property = "P" + counter++;
-            PropertyBuilder dynamic;
+            PropertyBuilder rowProperty;
 
             switch (row)
             {
                 case SubPageRow subPage:
                 {
                     var subType = EmitPage(module, subPage.Target, baseName, names);
-                    dynamic = DefineProperty(type, property, subType, isStatic: false);
-                    dynamic.SetCustomAttribute(Attribute<FSUseDynamicSubmenu>());
-                    subPages.Add((dynamic, subType));
+                    rowProperty = DefineProperty(type, property, subType, isStatic: false);
+                    rowProperty.SetCustomAttribute(Attribute<FSUseDynamicSubmenu>());
+                    subPages.Add((rowProperty, subType));
                     break;
                 }
 
                 case ButtonRow button:
                 {
-                    dynamic = DefineProperty(type, property, typeof(FButton), isStatic: false);
+                    rowProperty = DefineProperty(type, property, typeof(FButton), isStatic: false);
                     // For example "ModOptions_abc_Page.P3". The constructor passes this same
                     // string to CreateButton, so it must match the ArchiveModel.Buttons entry.
                     // Page type names are unique across every mod, which keeps these keys from
                     // colliding.
                     var key = type.Name + "." + property;
                     ArchiveModel.Buttons[key] = (button.ButtonText, button.OnClick);
-                    buttons.Add((dynamic, key));
-                    Describe(dynamic, row, pendingHeader);
+                    buttons.Add((rowProperty, key));
+                    Describe(rowProperty, row, pendingHeader);
                     pendingHeader = null;
                     continue;
                 }
@@ -220,9 +220,9 @@ internal static class ArchiveBridge
                 // no value.
                 case LabelRow label:
                 {
-                    dynamic = DefineProperty(type, property, typeof(FLabel), isStatic: false);
-                    labels.Add((dynamic, label.Label));
-                    if (pendingHeader != null) dynamic.SetCustomAttribute(pendingHeader);
+                    rowProperty = DefineProperty(type, property, typeof(FLabel), isStatic: false);
+                    labels.Add((rowProperty, label.Label));
+                    if (pendingHeader != null) rowProperty.SetCustomAttribute(pendingHeader);
                     pendingHeader = null;
                     continue;
                 }
@@ -248,28 +248,28 @@ internal static class ArchiveBridge
                 }
 
                 case SliderRow slider:
-                    dynamic = DefineProperty(type, property, typeof(float), isStatic: false);
-                    dynamic.SetCustomAttribute(Slider(slider));
+                    rowProperty = DefineProperty(type, property, typeof(float), isStatic: false);
+                    rowProperty.SetCustomAttribute(Slider(slider));
                     break;
 
                 case ToggleRow:
-                    dynamic = DefineProperty(type, property, typeof(bool), isStatic: false);
+                    rowProperty = DefineProperty(type, property, typeof(bool), isStatic: false);
                     break;
 
                 case DropdownRow dropdown:
-                    dynamic = DefineProperty(type, property, dropdown.EnumType, isStatic: false);
+                    rowProperty = DefineProperty(type, property, dropdown.EnumType, isStatic: false);
                     break;
 
                 case TextRow:
-                    dynamic = DefineProperty(type, property, typeof(string), isStatic: false);
-                    dynamic.SetCustomAttribute(MaxLength());
+                    rowProperty = DefineProperty(type, property, typeof(string), isStatic: false);
+                    rowProperty.SetCustomAttribute(MaxLength());
                     break;
 
                 default:
                     continue;
             }
 
-            Describe(dynamic, row, pendingHeader);
+            Describe(rowProperty, row, pendingHeader);
             pendingHeader = null;
             backed.Add((property, row));
         }

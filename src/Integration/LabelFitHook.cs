@@ -42,10 +42,10 @@ internal static class LabelFitHook
                 return;
             }
             // The nearest CM_SettingsItem up the hierarchy owns the label.
-            for (UnityEngine.Transform? rt = label.transform; rt != null; rt = rt.parent)
+            for (UnityEngine.Transform? node = label.transform; node != null; node = node.parent)
             {
                 // When no ancestor has a CM_SettingsItem, the label is left unchanged.
-                if (rt.GetComponent<CellMenu.CM_SettingsItem>() is { } item && item != null)
+                if (node.GetComponent<CellMenu.CM_SettingsItem>() is { } item && item != null)
                 {
                     new LabelFit(item, label).Apply(label.text);
                     return;

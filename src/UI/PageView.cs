@@ -26,7 +26,7 @@ internal sealed class PageView
     /// The entries of the last popup opened. Every page shares the host's popup window, so the next opening
     /// destroys them, whichever page made them.
     /// </summary>
-    private static readonly List<GameObject> _popupEntries = [];
+    private static readonly List<GameObject> PopupEntries = [];
 
     /// <summary>The rows are built the first time the page opens, not at startup.</summary>
     private bool _isBuilt;
@@ -252,11 +252,11 @@ internal sealed class PageView
             return;
         }
 
-        foreach (var old in _popupEntries)
+        foreach (var old in PopupEntries)
         {
             UnityEngine.Object.Destroy(old);
         }
-        _popupEntries.Clear();
+        PopupEntries.Clear();
 
         var contents = new Il2CppSystem.Collections.Generic.List<iScrollWindowContent>();
 
@@ -277,7 +277,7 @@ internal sealed class PageView
                 UnityEngine.Object.Destroy(obj);
                 continue;
             }
-            _popupEntries.Add(obj);
+            PopupEntries.Add(obj);
 
             // RectTransformComp.Setup gives the game's button behaviour and replaces the unformatted placeholder.
             item.Setup();
