@@ -240,7 +240,7 @@ internal static class ArchiveBridge
                     var browseProperty = "P" + counter++;
                     var browse = DefineProperty(type, browseProperty, typeof(FButton), isStatic: false);
                     var browseKey = type.Name + "." + browseProperty;
-                    ArchiveModel.Buttons[browseKey] = ("Browse...", new Action(picker.Browse));
+                    ArchiveModel.Buttons[browseKey] = ("Browse...", picker.Browse);
                     browse.SetCustomAttribute(DisplayName("Choose file"));
                     browse.SetCustomAttribute(Description("Pick a file on your computer."));
                     buttons.Add((browse, browseKey));

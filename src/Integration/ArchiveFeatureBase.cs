@@ -67,7 +67,7 @@ public abstract class ArchiveFeatureBase : Feature
         return new FButton(
             button.Text,
             key,
-            new Action(() =>
+            () =>
             {
                 // A throwing callback is logged here and does not reach the menu's click handling.
                 try
@@ -78,7 +78,7 @@ public abstract class ArchiveFeatureBase : Feature
                 {
                     Plugin.Log.LogError($"Button '{key}' failed: {ex}");
                 }
-            }),
+            },
             false);
     }
 

@@ -262,12 +262,6 @@ internal sealed class PageView
 
         foreach (var entry in entries)
         {
-            // Copied into locals so the click handler below keeps this entry's text, state and
-            // action.
-            var text = entry.Text;
-            var active = entry.Active;
-            var onPick = entry.OnPick;
-
             var obj = UnityEngine.Object.Instantiate(entryPrefab, window.transform);
 
             // An entry without a CM_Item cannot act as a button; drop it.
@@ -281,7 +275,7 @@ internal sealed class PageView
 
             // RectTransformComp.Setup gives the game's button behaviour and replaces the unformatted placeholder.
             item.Setup();
-            item.SetText(active ? Visuals.Paint(text, Visuals.Choice) : text);
+            item.SetText(entry.Active ? Visuals.Paint(entry.Text, Visuals.Choice) : entry.Text);
             Visuals.ApplyCaps(item.GetComponentInChildren<TMPro.TextMeshPro>(true));
 
             item.SetScaleFactor(1f);
@@ -296,7 +290,7 @@ internal sealed class PageView
             Visuals.SetClick(item, _ =>
             {
                 // The pick runs first, then the list closes.
-                onPick();
+                entry.OnPick();
                 HidePopup();
             });
         }
