@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Job 2: other mods register their pages and rows through the public API.</summary>
+/// <summary>Other mods register their pages and rows through the public API.</summary>
 public class ApiTests
 {
     private enum Mode { Off, On }

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Job 9: with TheArchive installed and turned on, each mod is a feature in TheArchive's Mod Settings.</summary>
+/// <summary>With TheArchive installed and turned on, each mod is a feature in TheArchive's Mod Settings.</summary>
 public class ArchiveTests
 {
     private const string ArchiveOn = "[Integration]\nTheArchive = true\n";

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Job 4: the config files behind registered rows, driven by the Driver's frames.</summary>
+/// <summary>The config files behind registered rows, driven by the Driver's frames.</summary>
 public class ConfigSyncTests
 {
     private static (ConfigFile File, string Path) NewFile()

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Job 5: work posted from any thread runs on the game's thread, a frame later.</summary>
+/// <summary>Work posted from any thread runs on the game's thread, a frame later.</summary>
 public class MainThreadTests
 {
     [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Jobs 6-8: the Mod Options tab in the game's settings page, pressed as the player (or the start) does.</summary>
+/// <summary>The Mod Options tab in the game's settings page, pressed as the player (or the start) does.</summary>
 public class MenuTests
 {
     private readonly string _root;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Job 3: slider values snap, write and read as the row says.</summary>
+/// <summary>Slider values snap, write and read as the row says.</summary>
 public class SliderTests
 {
     private static SliderRow Float(float min, float max, SliderDisplay display = SliderDisplay.Percent, float value = 0f)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ModOptions.Tests;
 
-/// <summary>Job 1: BepInEx loads the plugin, which binds its settings, lists its page and patches for its mode.</summary>
+/// <summary>BepInEx loads the plugin, which binds its settings, lists its page and patches for its mode.</summary>
 public class StartTests
 {
     private static bool Patched(string type, string method) =>
