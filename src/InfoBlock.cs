@@ -22,7 +22,7 @@ internal static class InfoBlock
 		yield return "ModOptions " + Visuals.Paint($"v{Plugin.VERSION}", Visuals.Header) + " by Cyladex";
 		// 1 gives "1 mod", 0 or 2 give "mods".
 		yield return $"{mods} mod{(mods == 1 ? "" : "s")} registered";
-		yield return "<color=red>[!]</color> - takes effect after restart";
+		yield return Visuals.RestartMarker + "- takes effect after restart";
 	}
 
 	/// <summary>A mod's version and author.</summary>

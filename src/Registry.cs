@@ -14,7 +14,7 @@ internal static class Registry
 	/// startup is told once, not on every registration.</summary>
 	private static readonly HashSet<string> WarnedLate = new(StringComparer.OrdinalIgnoreCase);
 
-	/// <summary>Set once the ArchiveMenu content is generated; registrations after
+	/// <summary>Set once TheArchive's menu content is generated; registrations after
 	/// that are warned about.</summary>
 	internal static bool ArchiveGenerated { get; set; }
 
